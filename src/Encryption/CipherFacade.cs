@@ -9,7 +9,7 @@ namespace Encryption
 		public static byte[] ApplyCipher(string key, byte[] data)
 		{
 			Licensing.ComponentLicenseProvider.SymmetricCipher cipher = new Licensing.ComponentLicenseProvider.SymmetricCipher(key);
-			return cipher.bzq(data);
+			return cipher.Transform(data);
 		}
 	}
 }

@@ -136,14 +136,14 @@ namespace Licensing
 				randomSeedA = randomSeedB;
 				randomSeedB = randomSeedC;
 				randomSeedC = randomSeedD;
-				box = randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)));
+				randomSeedE = randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)));
 				// 2147483648 is bit 31, and each later call shifts the mask right until it reaches
 				// 1 after 31 more calls.
 				formatVersion = 2147483648U;
-				return (box & formatVersion) == 0U;
+				return (randomSeedE & formatVersion) == 0U;
 			}
 
-			return (box & (formatVersion = formatVersion >> 1)) == 0U;
+			return (randomSeedE & (formatVersion = formatVersion >> 1)) == 0U;
 		}
 
 		/// <summary>
@@ -280,7 +280,7 @@ namespace Licensing
 				System.Array.Copy(machineKey, 0, request, 14, machineKey.Length);
 				System.Array.Copy(payload, 0, request, 14 + machineKey.Length, payload.Length);
 				var cipher = new ComponentLicenseProvider.SymmetricCipher(serverConfig.Option02);
-				byte[] response = cipher.Activate2(request);
+				byte[] response = cipher.Transform(request);
 				// A first byte of 1 in the raw response counts as a rejection, checked before any
 				// decryption.
 				if (response != null && response.Length > 0 && response[0] == 1)
@@ -310,7 +310,7 @@ namespace Licensing
 				decrypted = output.ToArray();
 				output.Close();
 				cryptoStream.Close();
-				if (messages.VerifySignature(decrypted))
+				if (messages.VerifyData(decrypted))
 				{
 					System.IO.MemoryStream stream = new System.IO.MemoryStream(decrypted);
 					System.IO.BinaryReader reader = new System.IO.BinaryReader(stream);
@@ -536,7 +536,7 @@ namespace Licensing
 					// read first stays.
 					licenseKey = BuildLicenseKey(false);
 					ReadRegistryLicense(ref license, null, licenseKey);
-					ReadAssemblyLicense(ref license, System.Type.GetTypeFromHandle(d.MetadataResolver.ResolveTypeHandle(33554549)), licenseKey);
+					ReadAssemblyLicense(ref license, typeof(LicenseValidator), licenseKey);
 					ReadCommonLicense(ref license, null, licenseKey);
 					// With forceReload the stored record is never used, so the values are
 					// recomputed and saved again.
@@ -577,7 +577,7 @@ namespace Licensing
 						license = new ComponentLicenseProvider.LicenseData();
 					license.KeyData = LicenseKey + App.Resources.ResourceDecryptor.GetString(612) + LicenseeName + App.Resources.ResourceDecryptor.GetString(612) + ProductName;
 					license.EncodedVersion = System.Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(ProductVersion));
-					SaveLicense(ref license, System.Type.GetTypeFromHandle(d.MetadataResolver.ResolveTypeHandle(33554549)), false, licenseKey);
+					SaveLicense(ref license, typeof(LicenseValidator), false, licenseKey);
 				}
 
 				bool lockTaken = false;

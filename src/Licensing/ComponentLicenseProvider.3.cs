@@ -16,7 +16,7 @@ namespace Licensing
 		/// </summary>
 		internal static void SaveLicense(ref ComponentLicenseProvider.LicenseData license, Type type, bool saveUnderContact, string keyName)
 		{
-			string licenseName = ComponentLicenseProvider.LicenseKeyNames.btz == null ? LicenseKey2 : LicenseKey2;
+			string licenseName = ComponentLicenseProvider.LicenseKeyNames.RegistryPath == null ? LicenseKey2 : LicenseKey2;
 			licenseName = LicenseKey2;
 			if (keyName != null && keyName.Length > 0)
 			{
@@ -26,8 +26,8 @@ namespace Licensing
 			{
 				try
 				{
-					string rootPath = ComponentLicenseProvider.LicenseKeyNames.btz;
-					string subPath = ContactEmail + ResourceDecryptor.bmr(612);
+					string rootPath = ComponentLicenseProvider.LicenseKeyNames.RegistryPath;
+					string subPath = ContactEmail + ResourceDecryptor.GetString(612);
 					RegistryKey registryKey = Registry.CurrentUser;
 					RegistryKey contactKey = registryKey.OpenSubKey(rootPath + subPath, false);
 					if (contactKey == null)
@@ -41,8 +41,8 @@ namespace Licensing
 					contactKey = registryKey.OpenSubKey(rootPath + subPath, true);
 					if (contactKey != null)
 					{
-						string value = license.bwf(KeyBytes, IvBytes);
-						contactKey.SetValue(ResourceDecryptor.bmr(1924), value);
+						string value = license.Save(KeyBytes, IvBytes);
+						contactKey.SetValue(ResourceDecryptor.GetString(1924), value);
 						contactKey.Close();
 					}
 				}
@@ -52,8 +52,8 @@ namespace Licensing
 			}
 			try
 			{
-				string rootPath = ComponentLicenseProvider.LicenseKeyNames.btz;
-				string subPath = licenseName + ResourceDecryptor.bmr(612);
+				string rootPath = ComponentLicenseProvider.LicenseKeyNames.RegistryPath;
+				string subPath = licenseName + ResourceDecryptor.GetString(612);
 				RegistryKey registryKey = Registry.CurrentUser;
 				RegistryKey licenseKey = registryKey.OpenSubKey(rootPath + subPath, false);
 				if (licenseKey == null)
@@ -67,8 +67,8 @@ namespace Licensing
 				licenseKey = registryKey.OpenSubKey(rootPath + subPath, true);
 				if (licenseKey != null)
 				{
-					string value = license.bwf(KeyBytes, IvBytes);
-					licenseKey.SetValue(ResourceDecryptor.bmr(1924), value);
+					string value = license.Save(KeyBytes, IvBytes);
+					licenseKey.SetValue(ResourceDecryptor.GetString(1924), value);
 					licenseKey.Close();
 				}
 			}
@@ -77,9 +77,9 @@ namespace Licensing
 			}
 			try
 			{
-				if (ResourceDecryptor.bmv(type.Assembly).ToString().Length > 0 && File.Exists(ResourceDecryptor.bmv(type.Assembly).ToString()))
+				if (ResourceDecryptor.GetLocation(type.Assembly).ToString().Length > 0 && File.Exists(ResourceDecryptor.GetLocation(type.Assembly).ToString()))
 				{
-					WriteSecureRecord(Path.GetDirectoryName(ResourceDecryptor.bmv(type.Assembly).ToString()), licenseName, license.bwf(KeyBytes, IvBytes));
+					WriteSecureRecord(Path.GetDirectoryName(ResourceDecryptor.GetLocation(type.Assembly).ToString()), licenseName, license.Save(KeyBytes, IvBytes));
 				}
 			}
 			catch
@@ -96,7 +96,7 @@ namespace Licensing
 					startLetter &= 15;
 				}
 				startLetter += 64;
-				string encrypted = license.bwf(KeyBytes, IvBytes);
+				string encrypted = license.Save(KeyBytes, IvBytes);
 				TryWriteToFolder(Environment.GetFolderPath(Environment.SpecialFolder.Personal), licenseName, encrypted, startLetter);
 				DriveInfo[] drives = DriveInfo.GetDrives();
 				foreach (DriveInfo driveInfo in drives)
@@ -105,7 +105,7 @@ namespace Licensing
 					{
 						// IsReady is checked first because reading DriveFormat on a drive that is
 						// not ready throws.
-						if (driveInfo.IsReady && driveInfo.DriveFormat == ResourceDecryptor.bmr(4940) && driveInfo.DriveType.ToString().ToUpper() == ResourceDecryptor.bmr(4944))
+						if (driveInfo.IsReady && driveInfo.DriveFormat == ResourceDecryptor.GetString(4940) && driveInfo.DriveType.ToString().ToUpper() == ResourceDecryptor.GetString(4944))
 						{
 							TryWriteToFolder(driveInfo.Name, licenseName, encrypted, startLetter);
 						}
@@ -121,8 +121,8 @@ namespace Licensing
 			try
 			{
 				// FileMode.Create replaces any earlier record of the same name.
-				FileStream fileStream = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + ComponentLicenseProvider.LicenseKeyNames.buc + licenseName, FileMode.Create, FileAccess.ReadWrite);
-				byte[] bytes = Encoding.Unicode.GetBytes(license.bwf(KeyBytes, IvBytes));
+				FileStream fileStream = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + ComponentLicenseProvider.LicenseKeyNames.CommonDataPath + licenseName, FileMode.Create, FileAccess.ReadWrite);
+				byte[] bytes = Encoding.Unicode.GetBytes(license.Save(KeyBytes, IvBytes));
 				fileStream.Write(bytes, 0, bytes.Length);
 				fileStream.Close();
 			}
@@ -148,7 +148,7 @@ namespace Licensing
 					string[] directories = Directory.GetDirectories(rootFolder, Encoding.ASCII.GetString(new byte[]
 					{
 						letter
-					}) + ResourceDecryptor.bmr(1656));
+					}) + ResourceDecryptor.GetString(1656));
 					if (directories != null && directories.Length != 0)
 					{
 						try

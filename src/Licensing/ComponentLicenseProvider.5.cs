@@ -29,7 +29,7 @@ namespace Licensing
    0x08, 0x09, 0x0A, 0x0B, 0x0C, 0x0D, 0x0E, 0x0F };
             byte[] IV = data1;
 
-            SymmetricAlgorithm sma = ResourceDecryptor.bmn();
+            SymmetricAlgorithm sma = ResourceDecryptor.CreateAlgorithm();
             sma.Mode = CipherMode.CBC;
             ICryptoTransform ct = sma.CreateEncryptor(Key, IV);
             MemoryStream ms = new MemoryStream();
@@ -47,19 +47,19 @@ namespace Licensing
         {
             if (e)
                 ComputeHardwareFingerprint();
-            string valor = ResourceDecryptor.bmr(5028);
+            string valor = ResourceDecryptor.GetString(5028);
             if (e && KeyPrefix.Length > 0)
                 valor = KeyPrefix + valor;
             valor = ComponentLicenseProvider.EncryptText(valor);
             byte[] data = Encoding.Unicode.GetBytes(valor);
             valor = "";
             for (int i = 0; i < 16; i++)
-                valor += data[i].ToString(ResourceDecryptor.bmr(1984));
-            valor = ResourceDecryptor.bmr(4636) + valor + ResourceDecryptor.bmr(4640);
-            valor = valor.Insert(9, ResourceDecryptor.bmr(492));
-            valor = valor.Insert(14, ResourceDecryptor.bmr(492));
-            valor = valor.Insert(19, ResourceDecryptor.bmr(492));
-            valor = valor.Insert(24, ResourceDecryptor.bmr(492));
+                valor += data[i].ToString(ResourceDecryptor.GetString(1984));
+            valor = ResourceDecryptor.GetString(4636) + valor + ResourceDecryptor.GetString(4640);
+            valor = valor.Insert(9, ResourceDecryptor.GetString(492));
+            valor = valor.Insert(14, ResourceDecryptor.GetString(492));
+            valor = valor.Insert(19, ResourceDecryptor.GetString(492));
+            valor = valor.Insert(24, ResourceDecryptor.GetString(492));
             if (e)
                 LicenseKey2 = valor;
             return valor;
@@ -80,7 +80,7 @@ namespace Licensing
                 {
                     try
                     {
-                        ContactEmail = btr();
+                        ContactEmail = GetProcessorId();
                     }
                     catch
                     {
@@ -95,19 +95,19 @@ namespace Licensing
                     }
                 }
             }
-            ContactEmail = ContactEmail + ResourceDecryptor.bmr(5032);
+            ContactEmail = ContactEmail + ResourceDecryptor.GetString(5032);
             if (KeyPrefix.Length > 0)
                 ContactEmail = KeyPrefix + ContactEmail;
             ContactEmail = ComponentLicenseProvider.EncryptText(ContactEmail);
             byte[] data = Encoding.Unicode.GetBytes(ContactEmail);
             ContactEmail = "";
             for (int i = 0; i < 16; i++)
-                ContactEmail += data[i].ToString(ResourceDecryptor.bmr(1984));
-            ContactEmail = ResourceDecryptor.bmr(4636) + ContactEmail + ResourceDecryptor.bmr(4640);
-            ContactEmail = ContactEmail.Insert(9, ResourceDecryptor.bmr(492));
-            ContactEmail = ContactEmail.Insert(14, ResourceDecryptor.bmr(492));
-            ContactEmail = ContactEmail.Insert(19, ResourceDecryptor.bmr(492));
-            ContactEmail = ContactEmail.Insert(24, ResourceDecryptor.bmr(492));
+                ContactEmail += data[i].ToString(ResourceDecryptor.GetString(1984));
+            ContactEmail = ResourceDecryptor.GetString(4636) + ContactEmail + ResourceDecryptor.GetString(4640);
+            ContactEmail = ContactEmail.Insert(9, ResourceDecryptor.GetString(492));
+            ContactEmail = ContactEmail.Insert(14, ResourceDecryptor.GetString(492));
+            ContactEmail = ContactEmail.Insert(19, ResourceDecryptor.GetString(492));
+            ContactEmail = ContactEmail.Insert(24, ResourceDecryptor.GetString(492));
             return ContactEmail;
         }
 
@@ -145,7 +145,7 @@ namespace Licensing
 
         internal static bool VerifySignature(ComponentLicenseProvider.LicenseBuffer e, byte[] x, byte[] y)
         {
-            return e.CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(x, y);
+            return e.VerifyData(x, y);
         }
 
         internal static byte[] ReadFileBytes(string e)
@@ -181,7 +181,7 @@ namespace Licensing
             uint dwCreationDisposition = 3U;
             uint dwShareMode = 1U;
             uint dwDesiredAccess = 0x80000000U;
-            string lpFileName = e + ResourceDecryptor.bmr(4724) + x;
+            string lpFileName = e + ResourceDecryptor.GetString(4724) + x;
             uint intPtr = CreateFile(lpFileName, dwDesiredAccess, dwShareMode, IntPtr.Zero, dwCreationDisposition, dwFlagsAndAttributes, IntPtr.Zero);
             if (intPtr != uint.MaxValue)
             {
@@ -199,7 +199,7 @@ namespace Licensing
         {
             uint lpNumberOfBytesWritten = 0;
             byte[] bytes = Encoding.ASCII.GetBytes(e);
-            uint hFile = CreateFile(x + ResourceDecryptor.bmr(4724) + y, 1073741824U, 2U, IntPtr.Zero, 2U, 0U, IntPtr.Zero);
+            uint hFile = CreateFile(x + ResourceDecryptor.GetString(4724) + y, 1073741824U, 2U, IntPtr.Zero, 2U, 0U, IntPtr.Zero);
             bool returnValue = WriteFile(hFile, bytes, (uint)bytes.Length, ref lpNumberOfBytesWritten, IntPtr.Zero);
             CloseHandle(hFile);
             if (!returnValue)
@@ -214,14 +214,14 @@ namespace Licensing
                 try
                 {
                     string value = string.Empty;
-                    ManagementClass managementClass = new ManagementClass(ResourceDecryptor.bmr(5036));
+                    ManagementClass managementClass = new ManagementClass(ResourceDecryptor.GetString(5036));
                     foreach (ManagementObject managementObject in managementClass.GetInstances())
                     {
                         if (!(value == string.Empty))
                             break;
                         try
                         {
-                            value = managementObject.Properties[ResourceDecryptor.bmr(5040)].Value.ToString();
+                            value = managementObject.Properties[ResourceDecryptor.GetString(5040)].Value.ToString();
                             if (value.Length == 0)
                                 value = string.Empty;
                             else
@@ -252,8 +252,8 @@ namespace Licensing
                 IsLocked = true;
                 try
                 {
-                    ManagementObjectCollection instances = GetWmiInstances(ResourceDecryptor.bmr(5044));
-                    Edition = GetFirstPropertyValue(instances, ResourceDecryptor.bmr(5048)) + GetFirstPropertyValue(instances, ResourceDecryptor.bmr(5052)) + GetFirstPropertyValue(instances, ResourceDecryptor.bmr(5056));
+                    ManagementObjectCollection instances = GetWmiInstances(ResourceDecryptor.GetString(5044));
+                    Edition = GetFirstPropertyValue(instances, ResourceDecryptor.GetString(5048)) + GetFirstPropertyValue(instances, ResourceDecryptor.GetString(5052)) + GetFirstPropertyValue(instances, ResourceDecryptor.GetString(5056));
                 }
                 catch
                 {
@@ -270,21 +270,21 @@ namespace Licensing
             {
                 try
                 {
-                    string text = btw();
+                    string text = GetAdapterMacAddress();
                     if (text.Length == 0)
                     {
                         text = string.Empty;
-                        ManagementClass managementClass = new ManagementClass(ResourceDecryptor.bmr(5060));
+                        ManagementClass managementClass = new ManagementClass(ResourceDecryptor.GetString(5060));
                         foreach (ManagementObject managementObject in managementClass.GetInstances())
                         {
                             if (!(text == string.Empty))
                                 break;
                             try
                             {
-                                if (managementObject[ResourceDecryptor.bmr(5064)] != null && (bool)managementObject[ResourceDecryptor.bmr(5064)] && managementObject[ResourceDecryptor.bmr(5068)] != null && managementObject[ResourceDecryptor.bmr(5068)].ToString().Length > 0)
+                                if (managementObject[ResourceDecryptor.GetString(5064)] != null && (bool)managementObject[ResourceDecryptor.GetString(5064)] && managementObject[ResourceDecryptor.GetString(5068)] != null && managementObject[ResourceDecryptor.GetString(5068)].ToString().Length > 0)
                                 {
-                                    text = managementObject[ResourceDecryptor.bmr(5068)].ToString().ToUpper();
-                                    text = text.Replace(ResourceDecryptor.bmr(4724), "");
+                                    text = managementObject[ResourceDecryptor.GetString(5068)].ToString().ToUpper();
+                                    text = text.Replace(ResourceDecryptor.GetString(4724), "");
                                 }
                             }
                             catch
@@ -318,12 +318,12 @@ namespace Licensing
                 try
                 {
                     List<string> list = new List<string>();
-                    ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(ResourceDecryptor.bmr(5072));
+                    ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(ResourceDecryptor.GetString(5072));
                     foreach (ManagementObject managementObject in managementObjectSearcher.Get())
                     {
-                        if (managementObject[ResourceDecryptor.bmr(5076)].ToString().Contains(ResourceDecryptor.bmr(5080)))
+                        if (managementObject[ResourceDecryptor.GetString(5076)].ToString().Contains(ResourceDecryptor.GetString(5080)))
                         {
-                            string item = managementObject[ResourceDecryptor.bmr(5084)].ToString().Replace(ResourceDecryptor.bmr(4724), "");
+                            string item = managementObject[ResourceDecryptor.GetString(5084)].ToString().Replace(ResourceDecryptor.GetString(4724), "");
                             list.Add(item);
                         }
                     }
@@ -348,12 +348,12 @@ namespace Licensing
                                             for (int i = 0; i < text3.Length / 2; i++)
                                             {
                                                 if (i > 0)
-                                                    text2 += ResourceDecryptor.bmr(492);
+                                                    text2 += ResourceDecryptor.GetString(492);
                                                 text2 += text3.Substring(i * 2, 2);
                                             }
-                                            byte[] array = ResourceDecryptor.bmo(Encoding.Unicode.GetBytes(text2));
-                                            string text4 = array[3].ToString(ResourceDecryptor.bmr(1984));
-                                            text4 += array[11].ToString(ResourceDecryptor.bmr(1984));
+                                            byte[] array = ResourceDecryptor.ComputeHash(Encoding.Unicode.GetBytes(text2));
+                                            string text4 = array[3].ToString(ResourceDecryptor.GetString(1984));
+                                            text4 += array[11].ToString(ResourceDecryptor.GetString(1984));
                                             FeatureMap.Add(text4, text4);
                                         }
                                     }
@@ -379,7 +379,7 @@ namespace Licensing
                         for (int j = 0; j < text.Length / 2; j++)
                         {
                             if (j > 0)
-                                text2 += ResourceDecryptor.bmr(492);
+                                text2 += ResourceDecryptor.GetString(492);
                             text2 += text.Substring(j * 2, 2);
                         }
                         Signature = text2;

@@ -208,7 +208,7 @@ namespace Licensing
                                 // bytes 3 and 11 are read. A shorter result throws, the catch
                                 // below ends the whole scan, and only a Nonce already picked by
                                 // then is returned.
-                                array = ResourceDecryptor.TransformBytes(System.Text.Encoding.Unicode.GetBytes((string)dictionary[mac]));
+                                array = ResourceDecryptor.ComputeHash(System.Text.Encoding.Unicode.GetBytes((string)dictionary[mac]));
                                 string mac3 = array[3].ToString(ResourceDecryptor.DecryptString(1984));
                                 mac3 += array[11].ToString(ResourceDecryptor.DecryptString(1984));
                                 // Every adapter that matches in the second query gets a tag here,
@@ -408,6 +408,9 @@ namespace Licensing
             internal static string Key38;
             internal static string Key39;
             internal static string Key40;
+            internal static string RegistryPath;
+            internal static string AlternateRegistryPath;
+            internal static string CommonDataPath;
 
             public LicenseKeyNames()
             {
@@ -459,6 +462,9 @@ namespace Licensing
                 Key38 = ResourceDecryptor.DecryptString(36);
                 Key39 = ResourceDecryptor.DecryptString(5280);
                 Key40 = ResourceDecryptor.DecryptString(1780);
+                RegistryPath = ResourceDecryptor.DecryptString(5348);
+                AlternateRegistryPath = ResourceDecryptor.DecryptString(5352);
+                CommonDataPath = ResourceDecryptor.DecryptString(5356);
             }
         }
 
@@ -477,11 +483,11 @@ namespace Licensing
             internal int ValueA = 0;
             internal int ValueB = 0;
             internal int ValueC = 1;
-            internal ulong SerialNumber = 0UL;
+            internal ulong Timestamp = 0UL;
             internal int ValueD = 0;
-            internal string TextA = "";
+            internal string KeyData = "";
             internal bool Flag = true;
-            internal string TextB = "";
+            internal string EncodedVersion = "";
             internal string TextC = "";
             private string buffer = "";
 
@@ -536,7 +542,7 @@ namespace Licensing
                         else if (array3[i * 2] == LicenseKeyNames.Key30)
                             ValueD = ParseInt(array3[i * 2 + 1]);
                         else if (array3[i * 2] == LicenseKeyNames.Key31)
-                            SerialNumber = ParseULong(array3[i * 2 + 1]);
+                            Timestamp = ParseULong(array3[i * 2 + 1]);
                         else if (array3[i * 2] == LicenseKeyNames.Key32)
                             this.StartDate = ParseDate(array3[i * 2 + 1]);
                         else if (array3[i * 2] == LicenseKeyNames.Key33)
@@ -546,9 +552,9 @@ namespace Licensing
                         else if (array3[i * 2] == LicenseKeyNames.Key36)
                             this.Flag = ParseBool(array3[i * 2 + 1]);
                         else if (array3[i * 2] == LicenseKeyNames.Key34)
-                            TextA = array3[i * 2 + 1];
+                            KeyData = array3[i * 2 + 1];
                         else if (array3[i * 2] == LicenseKeyNames.Key37)
-                            TextB = array3[i * 2 + 1];
+                            EncodedVersion = array3[i * 2 + 1];
                         else if (array3[i * 2] == LicenseKeyNames.Key38)
                             TextC = array3[i * 2 + 1];
                     }
@@ -615,7 +621,7 @@ namespace Licensing
                 AppendKey(LicenseKeyNames.Key30);
                 AppendValue(ValueD);
                 AppendKey(LicenseKeyNames.Key31);
-                AppendValue(SerialNumber);
+                AppendValue(Timestamp);
                 AppendKey(LicenseKeyNames.Key32);
                 AppendValue(StartDate);
                 AppendKey(LicenseKeyNames.Key33);
@@ -625,9 +631,9 @@ namespace Licensing
                 AppendKey(LicenseKeyNames.Key36);
                 AppendValue(Flag);
                 AppendKey(LicenseKeyNames.Key34);
-                AppendValue(TextA);
+                AppendValue(KeyData);
                 AppendKey(LicenseKeyNames.Key37);
-                AppendValue(TextB);
+                AppendValue(EncodedVersion);
                 AppendKey(LicenseKeyNames.Key38);
                 AppendValue(TextC);
 

@@ -22,51 +22,51 @@ namespace Licensing
 				try
 				{
 					Monitor.Enter(lockObject = ComponentLicenseProvider.SyncLock, ref lockTaken);
-					state.bvr++;
-					Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().JCAGPLFGKDPLCGIHGMAPBFJFLCNHJLHLNEFG(state.bvr);
+					state.ValueB++;
+					Encryption.LicenseUtilities.Current.Usage = state.ValueB;
 					ComponentLicenseProvider.SaveLicense(ref state, ownerType, true, null);
-					if (state.bvr >= options.Option36)
+					if (state.ValueB >= options.Option36)
 					{
 						if (!counted)
 						{
-							counters.HEDMGBONDDEENCPJBPPJBBGAJCLJPDOLLANA++;
+							counters.Expired++;
 							counted = true;
 						}
-						if ((options.Option40 && counters.CNICEPOMNINJDNILJPKGHFGOFMPJKHMIACEH <= counters.HEDMGBONDDEENCPJBPPJBBGAJCLJPDOLLANA) || (!options.Option40 && counters.HEDMGBONDDEENCPJBPPJBBGAJCLJPDOLLANA > 0))
+						if ((options.Option40 && counters.Enabled <= counters.Expired) || (!options.Option40 && counters.Expired > 0))
 						{
 							if (options != null && options.Option14)
 							{
-								Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(Encryption.ValidationResult.byj);
+								Encryption.LicenseUtilities.Current.Status = Encryption.ValidationResult.LicenseRejected;
 							}
 							else
 							{
-								Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(Encryption.ValidationResult.CMDMJMPCBLDDJKCAMFKNEIOJEAFGFIKKOOHG);
+								Encryption.LicenseUtilities.Current.Status = Encryption.ValidationResult.EvaluationExpired;
 							}
-							if (Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == Encryption.StorageKind.HDD)
+							if (Encryption.LicenseUtilities.Current.Storage == Encryption.StorageKind.HDD)
 							{
-								Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBKJPDKEMIGGOHDDPFKEFCKDBAGCEPFELEDE(Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+								Encryption.LicenseUtilities.Current.RemoveLicense(Encryption.LicenseUtilities.Current.Location);
 							}
-							if (Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == Encryption.StorageKind.ExternalAssembly)
+							if (Encryption.LicenseUtilities.Current.Storage == Encryption.StorageKind.ExternalAssembly)
 							{
-								Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HNLBBCFHAAEPHHHKOEHDDFGDIKDMKBKAFPAI(Encryption.LicenseUtilities.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+								Encryption.LicenseUtilities.Current.RemoveLicense(Encryption.LicenseUtilities.Current.Location);
 							}
 							ReminderTimer.Dispose();
 							if (options.Option50)
 							{
-								remaining = checked(options.Option36 - state.bvr);
+								remaining = checked(options.Option36 - state.ValueB);
 								if (remaining < 0)
 								{
 									remaining = 0;
 								}
 								message = options.Option61;
-								message = message.Replace(LicenseKeyNames.bux, state.bvr.ToString());
-								message = message.Replace(LicenseKeyNames.buy, options.Option36.ToString());
-								message = message.Replace(LicenseKeyNames.bup, remaining.ToString());
+								message = message.Replace(LicenseKeyNames.Key24, state.ValueB.ToString());
+								message = message.Replace(LicenseKeyNames.Key25, options.Option36.ToString());
+								message = message.Replace(LicenseKeyNames.Key26, remaining.ToString());
 								if (options.Option43)
 								{
 									if (ComponentLicenseProvider.IsActivated)
 									{
-										LicenseCheckTask.LKHALNGDOFHNGCCOFOIBPEHBOBBCPPPLCPIG = new Timer(new LicenseCheckTask().HGAFBABDGJLNCOHKEPOBPKFJLMGPBEPFILAE, null, ComponentLicenseProvider.RetryCount, 30000);
+										LicenseCheckTask.RetryTimer = new Timer(new LicenseCheckTask().Run, null, ComponentLicenseProvider.RetryCount, 30000);
 									}
 									try
 									{
@@ -191,7 +191,7 @@ namespace Licensing
 					case XmlNodeType.Element:
 					{
 						string name = xmlTextReader.Name;
-						if (!TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(5644), ref Modulus) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(5648), ref Exponent) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(2336), ref PrimeP) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(2132), ref PrimeQ) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(5652), ref ExponentP) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(5656), ref ExponentQ) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(5660), ref Coefficient) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.bmr(1972), ref PrivateExponent))
+						if (!TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(5644), ref Modulus) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(5648), ref Exponent) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(2336), ref PrimeP) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(2132), ref PrimeQ) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(5652), ref ExponentP) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(5656), ref ExponentQ) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(5660), ref Coefficient) && !TryReadBigNumber(xmlTextReader, name, ResourceDecryptor.GetString(1972), ref PrivateExponent))
 						{
 							xmlTextReader.ReadString();
 						}
@@ -221,16 +221,16 @@ namespace Licensing
 			public override RSAParameters ExportParameters(bool includePrivateParameters)
 			{
 				RSAParameters result = default(RSAParameters);
-				result.Modulus = Modulus.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-				result.Exponent = Exponent.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
+				result.Modulus = Modulus.ToByteArray();
+				result.Exponent = Exponent.ToByteArray();
 				if (includePrivateParameters)
 				{
-					result.P = PrimeP.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-					result.Q = PrimeQ.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-					result.DP = ExponentP.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-					result.DQ = ExponentQ.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-					result.InverseQ = Coefficient.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-					result.D = PrivateExponent.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
+					result.P = PrimeP.ToByteArray();
+					result.Q = PrimeQ.ToByteArray();
+					result.DP = ExponentP.ToByteArray();
+					result.DQ = ExponentQ.ToByteArray();
+					result.InverseQ = Coefficient.ToByteArray();
+					result.D = PrivateExponent.ToByteArray();
 				}
 				return result;
 			}
@@ -239,38 +239,38 @@ namespace Licensing
 			{
 				if (data.Length != keySizeBytes)
 				{
-					throw new ArgumentException(ResourceDecryptor.bmr(5664));
+					throw new ArgumentException(ResourceDecryptor.GetString(5664));
 				}
 				if (object.ReferenceEquals(Modulus, null))
 				{
-					throw new ArgumentException(ResourceDecryptor.bmr(5668));
+					throw new ArgumentException(ResourceDecryptor.GetString(5668));
 				}
 				LicenseBlob value = new LicenseBlob(data);
 				if (value >= Modulus)
 				{
-					throw new ArgumentException(ResourceDecryptor.bmr(5672));
+					throw new ArgumentException(ResourceDecryptor.GetString(5672));
 				}
-				value = value.ONHJOPILLKDOLNFMBEKGDPFNABJKIHEJDPPL(Exponent, Modulus);
-				return PadToLength(value.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB(), keySizeBytes);
+				value = value.ModPow(Exponent, Modulus);
+				return PadToLength(value.ToByteArray(), keySizeBytes);
 			}
 
 			public byte[] DecryptRaw(byte[] data)
 			{
 				if (data.Length != keySizeBytes)
 				{
-					throw new ArgumentException(ResourceDecryptor.bmr(5664));
+					throw new ArgumentException(ResourceDecryptor.GetString(5664));
 				}
 				if (object.ReferenceEquals(PrivateExponent, null))
 				{
-					throw new ArgumentException(ResourceDecryptor.bmr(5676));
+					throw new ArgumentException(ResourceDecryptor.GetString(5676));
 				}
 				LicenseBlob value = new LicenseBlob(data);
 				if (value >= Modulus)
 				{
-					throw new ArgumentException(ResourceDecryptor.bmr(5672));
+					throw new ArgumentException(ResourceDecryptor.GetString(5672));
 				}
-				value = value.ONHJOPILLKDOLNFMBEKGDPFNABJKIHEJDPPL(PrivateExponent, Modulus);
-				return PadToLength(value.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB(), keySizeBytes);
+				value = value.ModPow(PrivateExponent, Modulus);
+				return PadToLength(value.ToByteArray(), keySizeBytes);
 			}
 
 			public bool VerifySignatureRaw(byte[] hash, byte[] signature)
@@ -324,7 +324,7 @@ namespace Licensing
 
 			public bool VerifyData(byte[] data, byte[] signature)
 			{
-				byte[] hash = ResourceDecryptor.bmo(data);
+				byte[] hash = ResourceDecryptor.ComputeHash(data);
 				return VerifySignatureRaw(hash, signature);
 			}
 
@@ -342,7 +342,7 @@ namespace Licensing
 			{
 				get
 				{
-					return ResourceDecryptor.bmr(5680);
+					return ResourceDecryptor.GetString(5680);
 				}
 			}
 
@@ -350,7 +350,7 @@ namespace Licensing
 			{
 				get
 				{
-					return ResourceDecryptor.bmr(5684);
+					return ResourceDecryptor.GetString(5684);
 				}
 			}
 
@@ -421,7 +421,7 @@ namespace Licensing
 
 			private uint wordCount = 1u;
 
-			public LicenseBlob(RandomSource source, uint length)
+			public LicenseBlob(ComponentLicenseProvider source, uint length)
 			{
 				words = new uint[length];
 				wordCount = length;

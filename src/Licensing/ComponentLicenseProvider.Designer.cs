@@ -40,12 +40,12 @@ namespace Licensing
 							CachedTable.Exponent = new LicenseBlob(ReadBlock(ref offset, array2));
 							if (offset < array2.Length - 1)
 							{
-								CachedTable.P = new LicenseBlob(ReadBlock(ref offset, array2));
-								CachedTable.Q = new LicenseBlob(ReadBlock(ref offset, array2));
-								CachedTable.DP = new LicenseBlob(ReadBlock(ref offset, array2));
-								CachedTable.DQ = new LicenseBlob(ReadBlock(ref offset, array2));
-								CachedTable.InverseQ = new LicenseBlob(ReadBlock(ref offset, array2));
-								CachedTable.D = new LicenseBlob(ReadBlock(ref offset, array2));
+								CachedTable.PrimeP = new LicenseBlob(ReadBlock(ref offset, array2));
+								CachedTable.PrimeQ = new LicenseBlob(ReadBlock(ref offset, array2));
+								CachedTable.ExponentP = new LicenseBlob(ReadBlock(ref offset, array2));
+								CachedTable.ExponentQ = new LicenseBlob(ReadBlock(ref offset, array2));
+								CachedTable.Coefficient = new LicenseBlob(ReadBlock(ref offset, array2));
+								CachedTable.PrivateExponent = new LicenseBlob(ReadBlock(ref offset, array2));
 							}
 						}
 					}

@@ -166,19 +166,19 @@ namespace Licensing
 			// the completion handler.
 			lock (SyncLock)
 			{
-				e.Result = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+				e.Result = CheckLicense(context, type, instance, allowExceptions);
 			}
 		}
 		private void OnWorkCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			lock (SyncLock)
 			{
-				LicenseUtilities.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
+				LicenseUtilities.OnChecked();
 			}
 		}
 		public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
 		{
-			LicenseUtilities.BFFGAOFOAJOKCLKOBCOGBKOICHGNKALFGDKM = true;
+			LicenseUtilities.Requested = true;
 			// A nested call made while a check is already running gets an empty-key license at
 			// once instead of starting a second check.
 			if (InLicenseCheck) return new ProviderLicense(this, "");
@@ -203,10 +203,16 @@ namespace Licensing
 				}
 			}
 			License license;
-			license = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
-			// The guard is cleared only on this synchronous path.
-			InLicenseCheck = false;
-			LicenseUtilities.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
+			try
+			{
+				license = CheckLicense(context, type, instance, allowExceptions);
+			}
+			finally
+			{
+				// The guard is cleared only on this synchronous path.
+				InLicenseCheck = false;
+			}
+			LicenseUtilities.OnChecked();
 			return license;
 		}
 		internal static void InitializeLicensing()
@@ -218,8 +224,8 @@ namespace Licensing
 				Activated = true;
 				lock (SyncLock)
 				{
-					new ComponentLicenseProvider().bsa(null, Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554549)), true, true, false, false, false, "", "", null, false, false, false);
-					LicenseUtilities.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
+					new ComponentLicenseProvider().CheckLicense(null, typeof(LicenseValidator), true, true);
+					LicenseUtilities.OnChecked();
 				}
 			}
 		}
@@ -228,18 +234,18 @@ namespace Licensing
 			string directory = GetLicenseDirectory(LicenseManager.CurrentContext);
 			// The directory is the first format argument; the second is the assembly name joined
 			// to the given name.
-			return string.Format(ResourceDecryptor.bmr(4912), directory, Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554541)).Assembly.GetName().Name + ResourceDecryptor.bmr(1776) + name);
+			return string.Format(ResourceDecryptor.GetString(4912), directory, typeof(ComponentLicenseProvider).Assembly.GetName().Name + ResourceDecryptor.GetString(1776) + name);
 		}
 		internal static string GetWarningMessage(string name)
 		{
 			string directory = GetLicenseDirectory(LicenseManager.CurrentContext);
-			return string.Format(ResourceDecryptor.bmr(4916), directory, Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554541)).Assembly.GetName().Name + ResourceDecryptor.bmr(1776) + name);
+			return string.Format(ResourceDecryptor.GetString(4916), directory, typeof(ComponentLicenseProvider).Assembly.GetName().Name + ResourceDecryptor.GetString(1776) + name);
 		}
 		internal static string GetTempLicensePath(string name)
 		{
 			// Same format and name as GetDetailMessage, but rooted in the user's temp folder
 			// instead of the assembly's folder.
-			return string.Format(ResourceDecryptor.bmr(4912), Path.GetTempPath(), Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554541)).Assembly.GetName().Name + ResourceDecryptor.bmr(1776) + name);
+			return string.Format(ResourceDecryptor.GetString(4912), Path.GetTempPath(), typeof(ComponentLicenseProvider).Assembly.GetName().Name + ResourceDecryptor.GetString(1776) + name);
 		}
 		internal static string HashText(string text)
 		{
@@ -248,10 +254,10 @@ namespace Licensing
 			// Encoding.Default is the machine's ANSI code page, so text outside ASCII can hash
 			// differently on machines with other regional settings.
 			byte[] bytes = Encoding.Default.GetBytes(text);
-			byte[] hash = ResourceDecryptor.bmo(bytes);
+			byte[] hash = ResourceDecryptor.ComputeHash(bytes);
 			// BitConverter.ToString writes uppercase hex pairs joined by hyphens; the Replace
 			// works on that form.
-			return BitConverter.ToString(hash).Replace(ResourceDecryptor.bmr(492), "");
+			return BitConverter.ToString(hash).Replace(ResourceDecryptor.GetString(492), "");
 		}
 		internal static string GetLicenseDirectory(LicenseContext context)
 		{
@@ -261,14 +267,14 @@ namespace Licensing
 			if (context != null)
 			{
 				ITypeResolutionService service = (ITypeResolutionService)context.GetService(typeof(ITypeResolutionService));
-				if (service != null) path = Path.GetDirectoryName(service.GetPathOfAssembly(Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554541)).Assembly.GetName()));
+				if (service != null) path = Path.GetDirectoryName(service.GetPathOfAssembly(typeof(ComponentLicenseProvider).Assembly.GetName()));
 			}
 			if (path != null) return path;
 			// CodeBase is a URI-style location. When it starts with the expected prefix, that
 			// prefix is stripped to leave a file path; otherwise the loaded module's full path is
 			// used.
-			path = Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554541)).Assembly.CodeBase;
-			if (path.StartsWith(ResourceDecryptor.bmr(4920))) path = path.Replace(ResourceDecryptor.bmr(4920), ""); else path = Type.GetTypeFromHandle(d.MetadataResolver.e53w34m968awCm9P85taUZe(33554541)).Module.FullyQualifiedName;
+			path = typeof(ComponentLicenseProvider).Assembly.CodeBase;
+			if (path.StartsWith(ResourceDecryptor.GetString(4920))) path = path.Replace(ResourceDecryptor.GetString(4920), ""); else path = typeof(ComponentLicenseProvider).Module.FullyQualifiedName;
 			return Path.GetDirectoryName(path);
 		}
 		internal void SeedRandom(int seed)
