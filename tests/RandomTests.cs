@@ -21,6 +21,7 @@ namespace Licensing.Tests
 			ComponentLicenseProvider doubles = Seeded();
 			ComponentLicenseProvider below = Seeded();
 			ComponentLicenseProvider random = Seeded();
+			ComponentLicenseProvider wide = Seeded();
 			for (int i = 0; i < 100; i++)
 			{
 				uint word = words.NextUInt();
@@ -29,6 +30,7 @@ namespace Licensing.Tests
 				Assert.Equal(value / 2147483648.0, doubles.NextDouble());
 				Assert.Equal((int)(value / 2147483648.0 * 1000), below.NextBelow(1000));
 				Assert.Equal(value, random.NextRandom());
+				Assert.Equal((int)(int.MinValue + (long)(word / 4294967296.0 * uint.MaxValue)), wide.NextClamped(int.MinValue, int.MaxValue));
 			}
 		}
 

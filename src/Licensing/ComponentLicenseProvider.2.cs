@@ -41,7 +41,7 @@ namespace Licensing
 			// int.MinValue and maxValue = int.MaxValue.
 			int range = maxValue - minValue;
 			if (range < 0)
-				return minValue + (int)(2.3283064365386963E-10 * (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)))) * (maxValue - (long)minValue));
+				return (int)(minValue + (long)(2.3283064365386963E-10 * (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)))) * (maxValue - (long)minValue)));
 
 			// 4.6566128730773926E-10 is 1/2^31, so the 31-bit value becomes a fraction in [0, 1)
 			// and the result falls in [minValue, maxValue).

@@ -18,7 +18,7 @@ namespace LicenseServer
 		public static ServiceHost Start(int httpPort, int tcpPort)
 		{
 			ServiceHost host = new ServiceHost(new RefusingLicenseServer());
-			host.AddServiceEndpoint(typeof(IByteTransformService), new BasicHttpBinding(), "http://127.0.0.1:" + httpPort + "/");
+			host.AddServiceEndpoint(typeof(IByteTransformService), new BasicHttpBinding() { HostNameComparisonMode = HostNameComparisonMode.Exact }, "http://127.0.0.1:" + httpPort + "/");
 			host.AddServiceEndpoint(typeof(IByteTransformService), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + tcpPort + "/");
 			host.Open();
 			return host;
