@@ -364,7 +364,7 @@ namespace Licensing
             return serial;
         }
 
-        private uint formatVersion = 1u;
+        private uint bitMask = 1u;
 
         internal class LicenseKeyNames
         {

@@ -11,11 +11,11 @@ namespace Licensing
 			if (maxValue < 0)
 				throw new System.Exception(App.Resources.ResourceDecryptor.GetString(4924) + maxValue.ToString() + App.Resources.ResourceDecryptor.GetString(4928));
 
-			uint t = (uint)(randomSeedA ^ (randomSeedA << 11));
+			uint t = randomSeedA ^ (randomSeedA << 11);
 			randomSeedA = randomSeedB;
 			randomSeedB = randomSeedC;
 			randomSeedC = randomSeedD;
-			return (int)(4.6566128730773926E-10 * (int)(int.MaxValue & (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8))))) * maxValue);
+			return (int)(InvTwoPow31 * (int)(int.MaxValue & (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8))))) * maxValue);
 		}
 
 		internal int NextClamped(int minValue, int maxValue)
@@ -33,7 +33,7 @@ namespace Licensing
 			if (minValue > maxValue)
 				throw new System.Exception(App.Resources.ResourceDecryptor.GetString(4932));
 
-			uint t = (uint)(randomSeedA ^ (randomSeedA << 11));
+			uint t = randomSeedA ^ (randomSeedA << 11);
 			randomSeedA = randomSeedB;
 			randomSeedB = randomSeedC;
 			randomSeedC = randomSeedD;
@@ -41,11 +41,11 @@ namespace Licensing
 			// int.MinValue and maxValue = int.MaxValue.
 			int range = maxValue - minValue;
 			if (range < 0)
-				return (int)(minValue + (long)(2.3283064365386963E-10 * (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)))) * (maxValue - (long)minValue)));
+				return (int)(minValue + (long)(InvTwoPow32 * (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)))) * (maxValue - (long)minValue)));
 
-			// 4.6566128730773926E-10 is 1/2^31, so the 31-bit value becomes a fraction in [0, 1)
+			// InvTwoPow31 is 1/2^31, so the 31-bit value becomes a fraction in [0, 1)
 			// and the result falls in [minValue, maxValue).
-			return minValue + (int)(4.6566128730773926E-10 * (int)(int.MaxValue & (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8))))) * range);
+			return minValue + (int)(InvTwoPow31 * (int)(int.MaxValue & (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8))))) * range);
 		}
 
 		/// <summary>
@@ -53,11 +53,11 @@ namespace Licensing
 		/// </summary>
 		internal double NextDouble()
 		{
-			uint t = (uint)(randomSeedA ^ (randomSeedA << 11));
+			uint t = randomSeedA ^ (randomSeedA << 11);
 			randomSeedA = randomSeedB;
 			randomSeedB = randomSeedC;
 			randomSeedC = randomSeedD;
-			return 4.6566128730773926E-10 * (int)(int.MaxValue & (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)))));
+			return InvTwoPow31 * (int)(int.MaxValue & (randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)))));
 		}
 
 		/// <summary>
@@ -75,15 +75,15 @@ namespace Licensing
 			uint t;
 			// limit is Length - 3 so that the loop runs only while four bytes still fit; a 10-byte
 			// buffer takes two full steps and a 2-byte tail.
-			for (int limit = buffer.Length - 3; index < limit; s0 = (uint)s1, s1 = (uint)s2, s2 = (uint)s3, s3 = s3 ^ ((s3 >> 19) ^ (t ^ (t >> 8))), buffer[index++] = (byte)s3, buffer[index++] = (byte)(s3 >> 8), buffer[index++] = (byte)(s3 >> 16), buffer[index++] = (byte)(s3 >> 24))
-				t = (uint)(s0 ^ (s0 << 11));
+			for (int limit = buffer.Length - 3; index < limit; s0 = s1, s1 = s2, s2 = s3, s3 = s3 ^ ((s3 >> 19) ^ (t ^ (t >> 8))), buffer[index++] = (byte)s3, buffer[index++] = (byte)(s3 >> 8), buffer[index++] = (byte)(s3 >> 16), buffer[index++] = (byte)(s3 >> 24))
+				t = s0 ^ (s0 << 11);
 
 			if (index < buffer.Length)
 			{
-				t = (uint)(s0 ^ (s0 << 11));
-				s0 = (uint)s1;
-				s1 = (uint)s2;
-				s2 = (uint)s3;
+				t = s0 ^ (s0 << 11);
+				s0 = s1;
+				s1 = s2;
+				s2 = s3;
 				s3 = s3 ^ ((s3 >> 19) ^ (t ^ (t >> 8)));
 				buffer[index++] = (byte)s3;
 				if (index < buffer.Length)
@@ -98,15 +98,15 @@ namespace Licensing
 				}
 			}
 
-			randomSeedA = (uint)s0;
-			randomSeedB = (uint)s1;
-			randomSeedC = (uint)s2;
-			randomSeedD = (uint)s3;
+			randomSeedA = s0;
+			randomSeedB = s1;
+			randomSeedC = s2;
+			randomSeedD = s3;
 		}
 
 		internal uint NextUInt()
 		{
-			uint t = (uint)(randomSeedA ^ (randomSeedA << 11));
+			uint t = randomSeedA ^ (randomSeedA << 11);
 			randomSeedA = randomSeedB;
 			randomSeedB = randomSeedC;
 			randomSeedC = randomSeedD;
@@ -115,7 +115,7 @@ namespace Licensing
 
 		internal int NextInt()
 		{
-			uint t = (uint)(randomSeedA ^ (randomSeedA << 11));
+			uint t = randomSeedA ^ (randomSeedA << 11);
 			randomSeedA = randomSeedB;
 			randomSeedB = randomSeedC;
 			randomSeedC = randomSeedD;
@@ -125,25 +125,25 @@ namespace Licensing
 
 		/// <summary>
 		/// Hands out the 32 bits of one generator word one per call, highest bit first, and returns
-		/// true when the bit is clear. formatVersion is the current bit mask; the value 1 means bit
+		/// true when the bit is clear. bitMask marks the bit to hand out next; the value 1 means bit
 		/// 0 was just used, so a new word is drawn.
 		/// </summary>
 		internal bool NextBit()
 		{
-			if (formatVersion == 1U)
+			if (bitMask == 1U)
 			{
-				uint t = (uint)(randomSeedA ^ (randomSeedA << 11));
+				uint t = randomSeedA ^ (randomSeedA << 11);
 				randomSeedA = randomSeedB;
 				randomSeedB = randomSeedC;
 				randomSeedC = randomSeedD;
-				randomSeedE = randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)));
-				// 2147483648 is bit 31, and each later call shifts the mask right until it reaches
+				bitWord = randomSeedD = randomSeedD ^ ((randomSeedD >> 19) ^ (t ^ (t >> 8)));
+				// SignBit is bit 31, and each later call shifts the mask right until it reaches
 				// 1 after 31 more calls.
-				formatVersion = 2147483648U;
-				return (randomSeedE & formatVersion) == 0U;
+				bitMask = SignBit;
+				return (bitWord & bitMask) == 0U;
 			}
 
-			return (randomSeedE & (formatVersion = formatVersion >> 1)) == 0U;
+			return (bitWord & (bitMask = bitMask >> 1)) == 0U;
 		}
 
 		/// <summary>

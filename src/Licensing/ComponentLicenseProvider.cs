@@ -37,7 +37,7 @@ namespace Licensing
 		private uint randomSeedB;
 		private uint randomSeedC;
 		private uint randomSeedD;
-		private uint randomSeedE;
+		private uint bitWord;
 		internal static byte[] KeyBytes;
 		internal static byte[] IvBytes;
 		internal static string KeyPrefix;
