@@ -111,12 +111,11 @@ namespace Licensing
             return ContactEmail;
         }
 
-        internal static uint WriteSecureRecord(string e, string x, string y)
+        internal static uint WriteSecureRecord(string path, string streamName, string text)
         {
             try
             {
-                uint op = WriteAlternateStream(y, e, x);
-                return op;
+                return WriteAlternateStream(text, path, streamName);
             }
             catch
             {
@@ -124,11 +123,11 @@ namespace Licensing
             }
         }
 
-        internal static string ReadSecureRecord(string e, string x)
+        internal static string ReadSecureRecord(string path, string streamName)
         {
             try
             {
-                return ReadAlternateStream(e, x);
+                return ReadAlternateStream(path, streamName);
             }
             catch
             {
@@ -148,58 +147,57 @@ namespace Licensing
             return e.VerifyData(x, y);
         }
 
-        internal static byte[] ReadFileBytes(string e)
+        internal static byte[] ReadFileBytes(string path)
         {
-            byte[] datos;
-            using (FileStream stream = new FileStream(e, FileMode.Open, FileAccess.Read, FileShare.Read))
+            byte[] data;
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 int offset = 0;
-                long num = stream.Length;
-                int count = (int)num;
-                datos = new byte[count];
+                int count = (int)stream.Length;
+                data = new byte[count];
                 while (count > 0)
                 {
-                    int num2 = stream.Read(datos, offset, count);
-                    offset += num2;
-                    count -= num2;
+                    int read = stream.Read(data, offset, count);
+                    offset += read;
+                    count -= read;
                 }
             }
-            return datos;
+            return data;
         }
 
-        public static void WriteFileBytes(string e, byte[] x)
+        public static void WriteFileBytes(string path, byte[] data)
         {
-            using (FileStream stream = new FileStream(e, FileMode.Create, FileAccess.Write, FileShare.Read))
+            using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
-                stream.Write(x, 0, x.Length);
+                stream.Write(data, 0, data.Length);
             }
         }
 
-        private static string ReadAlternateStream(string e, string x)
+        private static string ReadAlternateStream(string path, string streamName)
         {
             uint dwFlagsAndAttributes = 0U;
             uint dwCreationDisposition = 3U;
             uint dwShareMode = 1U;
             uint dwDesiredAccess = 0x80000000U;
-            string lpFileName = e + ResourceDecryptor.GetString(4724) + x;
-            uint intPtr = CreateFile(lpFileName, dwDesiredAccess, dwShareMode, IntPtr.Zero, dwCreationDisposition, dwFlagsAndAttributes, IntPtr.Zero);
-            if (intPtr != uint.MaxValue)
+            string lpFileName = path + ResourceDecryptor.GetString(4724) + streamName;
+            uint hFile = CreateFile(lpFileName, dwDesiredAccess, dwShareMode, IntPtr.Zero, dwCreationDisposition, dwFlagsAndAttributes, IntPtr.Zero);
+            if (hFile != uint.MaxValue)
             {
-                uint fileSize = GetFileSize(intPtr, IntPtr.Zero);
+                uint fileSize = GetFileSize(hFile, IntPtr.Zero);
                 byte[] lpBuffer = new byte[fileSize];
                 uint lpNumberOfBytesRead = 0;
-                ReadFile(intPtr, lpBuffer, fileSize, ref lpNumberOfBytesRead, IntPtr.Zero);
-                CloseHandle(intPtr);
+                ReadFile(hFile, lpBuffer, fileSize, ref lpNumberOfBytesRead, IntPtr.Zero);
+                CloseHandle(hFile);
                 return Encoding.ASCII.GetString(lpBuffer, 0, lpBuffer.Length);
             }
-            throw new Exception(e);
+            throw new Exception(path);
         }
 
-        private static uint WriteAlternateStream(string e, string x, string y)
+        private static uint WriteAlternateStream(string text, string path, string streamName)
         {
             uint lpNumberOfBytesWritten = 0;
-            byte[] bytes = Encoding.ASCII.GetBytes(e);
-            uint hFile = CreateFile(x + ResourceDecryptor.GetString(4724) + y, 1073741824U, 2U, IntPtr.Zero, 2U, 0U, IntPtr.Zero);
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            uint hFile = CreateFile(path + ResourceDecryptor.GetString(4724) + streamName, 1073741824U, 2U, IntPtr.Zero, 2U, 0U, IntPtr.Zero);
             bool returnValue = WriteFile(hFile, bytes, (uint)bytes.Length, ref lpNumberOfBytesWritten, IntPtr.Zero);
             CloseHandle(hFile);
             if (!returnValue)
@@ -398,19 +396,19 @@ namespace Licensing
             return Signature;
         }
 
-        internal static string QueryWmiProperty(string e, string x)
+        internal static string QueryWmiProperty(string className, string propertyName)
         {
             string result = "";
             try
             {
-                ManagementClass managementClass = new ManagementClass(e);
+                ManagementClass managementClass = new ManagementClass(className);
                 foreach (ManagementObject managementObject in managementClass.GetInstances())
                 {
                     if (!(result == ""))
                         break;
                     try
                     {
-                        result = managementObject[x].ToString();
+                        result = managementObject[propertyName].ToString();
                         break;
                     }
                     catch
@@ -426,18 +424,18 @@ namespace Licensing
             return result;
         }
 
-        internal static string GetFirstPropertyValue(ManagementObjectCollection e, string x)
+        internal static string GetFirstPropertyValue(ManagementObjectCollection instances, string propertyName)
         {
             string result = "";
             try
             {
-                foreach (ManagementObject managementObject in e)
+                foreach (ManagementObject managementObject in instances)
                 {
                     if (!(result == ""))
                         break;
                     try
                     {
-                        result = managementObject[x].ToString();
+                        result = managementObject[propertyName].ToString();
                         break;
                     }
                     catch
@@ -453,10 +451,9 @@ namespace Licensing
             return result;
         }
 
-        internal static ManagementObjectCollection GetWmiInstances(string e)
+        internal static ManagementObjectCollection GetWmiInstances(string className)
         {
-            ManagementClass managementClass = new ManagementClass(e);
-            return managementClass.GetInstances();
+            return new ManagementClass(className).GetInstances();
         }
     }
 }
