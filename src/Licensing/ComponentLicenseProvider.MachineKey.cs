@@ -15,38 +15,31 @@ namespace Licensing
 			{
 				if (attributeType == typeof(AssemblyCompanyAttribute))
 				{
-					AssemblyCompanyAttribute assemblyCompanyAttribute = (AssemblyCompanyAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0];
-					return assemblyCompanyAttribute.Company.ToString();
+					return ((AssemblyCompanyAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0]).Company.ToString();
 				}
 				if (attributeType == typeof(AssemblyCopyrightAttribute))
 				{
-					AssemblyCopyrightAttribute assemblyCopyrightAttribute = (AssemblyCopyrightAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0];
-					return assemblyCopyrightAttribute.Copyright.ToString();
+					return ((AssemblyCopyrightAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0]).Copyright.ToString();
 				}
 				if (attributeType == typeof(AssemblyDescriptionAttribute))
 				{
-					AssemblyDescriptionAttribute assemblyDescriptionAttribute = (AssemblyDescriptionAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0];
-					return assemblyDescriptionAttribute.Description.ToString();
+					return ((AssemblyDescriptionAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0]).Description.ToString();
 				}
 				if (attributeType == typeof(AssemblyProductAttribute))
 				{
-					AssemblyProductAttribute assemblyProductAttribute = (AssemblyProductAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0];
-					return assemblyProductAttribute.Product.ToString();
+					return ((AssemblyProductAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0]).Product.ToString();
 				}
 				if (attributeType == typeof(AssemblyTitleAttribute))
 				{
-					AssemblyTitleAttribute assemblyTitleAttribute = (AssemblyTitleAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0];
-					return assemblyTitleAttribute.Title.ToString();
+					return ((AssemblyTitleAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0]).Title.ToString();
 				}
 				if (attributeType == typeof(AssemblyTrademarkAttribute))
 				{
-					AssemblyTrademarkAttribute assemblyTrademarkAttribute = (AssemblyTrademarkAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0];
-					return assemblyTrademarkAttribute.Trademark.ToString();
+					return ((AssemblyTrademarkAttribute)assembly.GetCustomAttributes(attributeType, inherit: false)[0]).Trademark.ToString();
 				}
 				if (attributeType == typeof(Version))
 				{
-					Version version = assembly.GetName().Version;
-					return version.ToString().Replace(ResourceDecryptor.GetString(4992), "").Replace(ResourceDecryptor.GetString(4996), "");
+					return assembly.GetName().Version.ToString().Replace(ResourceDecryptor.GetString(4992), "").Replace(ResourceDecryptor.GetString(4996), "");
 				}
 				if (attributeType == typeof(string))
 				{
@@ -76,13 +69,7 @@ namespace Licensing
 							{
 								continue;
 							}
-							Type type = types[i];
-							string name = ResourceDecryptor.GetString(5000);
-							BindingFlags invokeAttribute = BindingFlags.InvokeMethod;
-							Binder binder = null;
-							object target = null;
-							object[] args = new object[1] { message };
-							type.InvokeMember(name, invokeAttribute, binder, target, args);
+							types[i].InvokeMember(ResourceDecryptor.GetString(5000), BindingFlags.InvokeMethod, null, null, new object[] { message });
 							return;
 						}
 					}
@@ -112,7 +99,7 @@ namespace Licensing
 		{
 			try
 			{
-				if (MachineId == null)
+				if (ExecutablePath == null)
 				{
 					Assembly entryAssembly = Assembly.GetEntryAssembly();
 					if (entryAssembly == null)
@@ -121,7 +108,7 @@ namespace Licensing
 						{
 							System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(260);
 							GetModuleFileName(IntPtr.Zero, stringBuilder, stringBuilder.Capacity);
-							MachineId = System.IO.Path.GetFullPath(stringBuilder.ToString());
+							ExecutablePath = System.IO.Path.GetFullPath(stringBuilder.ToString());
 						}
 						catch
 						{
@@ -129,29 +116,29 @@ namespace Licensing
 							Uri uri = new Uri(escapedCodeBase);
 							if (uri.Scheme == ResourceDecryptor.GetString(5012))
 							{
-								MachineId = ToLocalPath(escapedCodeBase);
+								ExecutablePath = ToLocalPath(escapedCodeBase);
 							}
 							else
 							{
-								MachineId = uri.ToString();
+								ExecutablePath = uri.ToString();
 							}
 						}
 					}
 					else
 					{
-						string escapedCodeBase2 = entryAssembly.EscapedCodeBase;
-						Uri uri2 = new Uri(escapedCodeBase2);
-						if (uri2.Scheme == ResourceDecryptor.GetString(5012))
+						string escapedCodeBase = entryAssembly.EscapedCodeBase;
+						Uri uri = new Uri(escapedCodeBase);
+						if (uri.Scheme == ResourceDecryptor.GetString(5012))
 						{
-							MachineId = ToLocalPath(escapedCodeBase2);
+							ExecutablePath = ToLocalPath(escapedCodeBase);
 						}
 						else
 						{
-							MachineId = uri2.ToString();
+							ExecutablePath = uri.ToString();
 						}
 					}
 				}
-				return MachineId;
+				return ExecutablePath;
 			}
 			catch
 			{

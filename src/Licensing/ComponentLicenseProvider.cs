@@ -57,7 +57,7 @@ namespace Licensing
 		internal static bool IsActivated;
 		internal static int RetryCount;
 		internal static LicenseDecryptor CurrentStatus;
-		private static string MachineId;
+		private static string ExecutablePath;
 		internal static string LicenseKey2;
 		internal static string ContactEmail;
 		private static string SerialNumber;
@@ -130,7 +130,7 @@ namespace Licensing
 			IsActivated = false;
 			RetryCount = -1;
 			CurrentStatus = null;
-			MachineId = null;
+			ExecutablePath = null;
 			LicenseKey2 = "";
 			ContactEmail = "";
 			SerialNumber = "";
