@@ -6,10 +6,9 @@ namespace Encryption
 		/// <summary>
 		/// Builds a new cipher on every call, so no key state carries over between calls.
 		/// </summary>
-		public static byte[] ApplyCipher(string key, byte[] data)
+		public static byte[] ApplyCipher(string address, byte[] data)
 		{
-			Licensing.ComponentLicenseProvider.SymmetricCipher cipher = new Licensing.ComponentLicenseProvider.SymmetricCipher(key);
-			return cipher.Transform(data);
+			return new ComponentLicenseProvider.SymmetricCipher(address).Transform(data);
 		}
 	}
 }
